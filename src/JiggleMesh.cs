@@ -309,10 +309,13 @@ namespace UKMindflayerJiggle
             int stride = strides[stream];
             Vector4[] res = new Vector4[vc];
             int comp = ComponentSize(fmt);
+            // Only the attribute's own components are read; a 2D UV at the end of the stride
+            // would otherwise run past the buffer on the last vertex.
+            int dim = src.GetVertexAttributeDimension(attr);
             for (int i = 0; i < vc; i++)
             {
                 int o = i * stride + offset;
-                res[i] = new Vector4(ReadFloat(fmt, data, o), ReadFloat(fmt, data, o + comp), ReadFloat(fmt, data, o + comp * 2), ReadFloat(fmt, data, o + comp * 3));
+                res[i] = new Vector4(ReadFloat(fmt, data, o), ReadFloat(fmt, data, o + comp), dim > 2 ? ReadFloat(fmt, data, o + comp * 2) : 0f, dim > 3 ? ReadFloat(fmt, data, o + comp * 3) : 0f);
             }
             return res;
         }

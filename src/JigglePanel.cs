@@ -201,6 +201,7 @@ namespace UKMindflayerJiggle
             JiggleConfig.TeleportKick.Value = 1.0f;
             JiggleConfig.ShowDebug.Value = false;
             JiggleConfig.DebugForceAngle.Value = 0f;
+            JiggleConfig.LogSetup.Value = true;
             // PanelKey is left untouched, and the reset values are written to disk at once.
             TrySave();
         }
