@@ -201,7 +201,7 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
-            return GameObject.live.SelectMany(go => go.Components).OfType<T>().Where(c => c != null).ToArray();
+            return GameObject.live.SelectMany(go => go.Components).OfType<T>().ToArray();
         }
     }
 
