@@ -66,7 +66,7 @@ namespace UnityEngine
 
         public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
-        private System.Numerics.Quaternion N { get { return new System.Numerics.Quaternion(x, y, z, w); } }
+        internal System.Numerics.Quaternion N { get { return new System.Numerics.Quaternion(x, y, z, w); } }
         private static Quaternion From(System.Numerics.Quaternion q) { return new Quaternion(q.X, q.Y, q.Z, q.W); }
 
         // angle is in degrees; a zero axis gives no rotation.
@@ -97,8 +97,6 @@ namespace UnityEngine
         public static Quaternion operator *(Quaternion a, Quaternion b) { return From(a.N * b.N); }
         public static Vector3 operator *(Quaternion q, Vector3 v) { return Vector3.From(System.Numerics.Vector3.Transform(v.N, q.N)); }
 
-        internal System.Numerics.Quaternion Numerics { get { return N; } }
-
         public override string ToString() { return string.Format("({0:F3}, {1:F3}, {2:F3}, {3:F3})", x, y, z, w); }
     }
 
@@ -114,7 +112,7 @@ namespace UnityEngine
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             return new Matrix4x4(System.Numerics.Matrix4x4.CreateScale(s.N)
-                * System.Numerics.Matrix4x4.CreateFromQuaternion(q.Numerics)
+                * System.Numerics.Matrix4x4.CreateFromQuaternion(q.N)
                 * System.Numerics.Matrix4x4.CreateTranslation(pos.N));
         }
 
