@@ -201,7 +201,7 @@ namespace UKMindflayerJiggle
                     if (strides[s] <= 0) { raw[s] = null; continue; }
                     try
                     {
-                        GraphicsBuffer vb = src.GetVertexBuffer(s);
+                        using GraphicsBuffer vb = src.GetVertexBuffer(s);
                         if (vb == null) { raw[s] = null; continue; }
                         // vb.count is the number of vertices in the stream, so this holds the
                         // whole buffer.
@@ -249,7 +249,7 @@ namespace UKMindflayerJiggle
                     g.uvs.Add(ch);
                 }
 
-                GraphicsBuffer ib = src.GetIndexBuffer();
+                using GraphicsBuffer ib = src.GetIndexBuffer();
                 if (ib == null) { error = "index buffer is null"; return false; }
                 byte[] ibRaw = new byte[ib.count * ib.stride];
                 ib.GetData(ibRaw);
@@ -315,7 +315,7 @@ namespace UKMindflayerJiggle
             for (int i = 0; i < vc; i++)
             {
                 int o = i * stride + offset;
-                res[i] = new Vector4(ReadFloat(fmt, data, o), ReadFloat(fmt, data, o + comp), dim > 2 ? ReadFloat(fmt, data, o + comp * 2) : 0f, dim > 3 ? ReadFloat(fmt, data, o + comp * 3) : 0f);
+                res[i] = new Vector4(ReadFloat(fmt, data, o), dim > 1 ? ReadFloat(fmt, data, o + comp) : 0f, dim > 2 ? ReadFloat(fmt, data, o + comp * 2) : 0f, dim > 3 ? ReadFloat(fmt, data, o + comp * 3) : 0f);
             }
             return res;
         }
@@ -414,7 +414,7 @@ namespace UKMindflayerJiggle
             {
                 // Weights come as one flat list, with a per-vertex count saying how many belong to
                 // each vertex in order. Only the first four are kept, because BoneWeight holds
-                // four.
+                // four; the cursor still passes over the rest.
                 NativeArray<byte> counts = src.GetBonesPerVertex();
                 NativeArray<BoneWeight1> flat = src.GetAllBoneWeights();
                 if (!counts.IsCreated || counts.Length == 0) { error = "mesh exposes no per-vertex bone counts"; return false; }
@@ -438,6 +438,7 @@ namespace UKMindflayerJiggle
                             case 3: bw.boneIndex3 = w1.boneIndex; bw.weight3 = w1.weight; break;
                         }
                     }
+                    cursor += counts[v] - n;
                     // This rescales the kept weights to sum to 1 after the cut to four.
                     Normalize(ref bw);
                     res[v] = bw;

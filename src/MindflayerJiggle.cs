@@ -37,6 +37,7 @@ namespace UKMindflayerJiggle
         private Quaternion prevRot;
         private Vector3 lastVel;
         private bool hasPrev;
+        private bool hasLastVel;
         private JiggleBone fb;
         private bool fbHasState;
         private Quaternion fbLastOffset = Quaternion.identity;
@@ -469,12 +470,15 @@ namespace UKMindflayerJiggle
             // against stale or zero state would produce a huge false acceleration.
             if (!hasPrev)
             {
-                prevPos = pos; prevRot = rot; lastVel = Vector3.zero; hasPrev = true;
+                prevPos = pos; prevRot = rot; lastVel = Vector3.zero; hasPrev = true; hasLastVel = false;
                 return false;
             }
 
             float inv = 1f / dt;
             Vector3 vel = (pos - prevPos) * inv;
+            // The second sample has no earlier velocity to difference against, so it gives no
+            // acceleration; an enemy already moving would otherwise get a full-strength jolt.
+            if (!hasLastVel) { lastVel = vel; hasLastVel = true; }
             acc = (vel - lastVel) * inv;
             lastVel = vel;
 

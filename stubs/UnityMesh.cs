@@ -38,10 +38,16 @@ namespace UnityEngine.Rendering
 
 namespace Unity.Collections
 {
+    public enum Allocator
+    {
+        Temp
+    }
+
     public struct NativeArray<T> where T : struct
     {
         private readonly T[] items;
         internal NativeArray(T[] items) { this.items = items; }
+        public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
         public bool IsCreated { get { return items != null; } }
         public int Length { get { return items.Length; } }
         public T this[int index] { get { return items[index]; } }
@@ -55,7 +61,7 @@ namespace UnityEngine
         Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5
     }
 
-    public class GraphicsBuffer
+    public class GraphicsBuffer : IDisposable
     {
         [Flags]
         public enum Target
@@ -63,7 +69,7 @@ namespace UnityEngine
             Vertex = 1, Index = 2, Structured = 16, Raw = 32
         }
 
-        private readonly byte[] data;
+        private byte[] data;
 
         internal GraphicsBuffer(int count, int stride, byte[] data)
         {
@@ -79,6 +85,9 @@ namespace UnityEngine
         {
             Buffer.BlockCopy(data, 0, target, 0, Math.Min(data.Length, Buffer.ByteLength(target)));
         }
+
+        // A released buffer can no longer be read.
+        public void Dispose() { data = null; }
     }
 
     public sealed class Mesh : Object
@@ -90,6 +99,7 @@ namespace UnityEngine
         private readonly Vector4[][] uvs = new Vector4[8][];
         private readonly int[] uvDimensions = new int[8];
         private BoneWeight[] weights = new BoneWeight[0];
+        private BoneWeight1[][] influences = new BoneWeight1[0][];
         private Matrix4x4[] poses = new Matrix4x4[0];
         private readonly List<int[]> subIndices = new List<int[]>();
         private readonly List<MeshTopology> subTopologies = new List<MeshTopology>();
@@ -114,7 +124,27 @@ namespace UnityEngine
             uvDimensions[channel] = dimension;
         }
 
-        public BoneWeight[] boneWeights { get { return (BoneWeight[])weights.Clone(); } set { weights = (BoneWeight[])value.Clone(); } }
+        public BoneWeight[] boneWeights
+        {
+            get { return (BoneWeight[])weights.Clone(); }
+            set { weights = (BoneWeight[])value.Clone(); influences = weights.Select(w => Slots(w).ToArray()).ToArray(); }
+        }
+
+        // Any number of weights a vertex, heaviest first; boneWeights then holds each vertex's
+        // first four.
+        public void SetBoneWeights(NativeArray<byte> bonesPerVertex, NativeArray<BoneWeight1> all)
+        {
+            influences = new BoneWeight1[bonesPerVertex.Length][];
+            for (int v = 0, at = 0; v < influences.Length; at += bonesPerVertex[v++])
+                influences[v] = Enumerable.Range(at, bonesPerVertex[v]).Select(i => all[i]).ToArray();
+            weights = influences.Select(a => new BoneWeight
+            {
+                boneIndex0 = a.Length > 0 ? a[0].boneIndex : 0, weight0 = a.Length > 0 ? a[0].weight : 0f,
+                boneIndex1 = a.Length > 1 ? a[1].boneIndex : 0, weight1 = a.Length > 1 ? a[1].weight : 0f,
+                boneIndex2 = a.Length > 2 ? a[2].boneIndex : 0, weight2 = a.Length > 2 ? a[2].weight : 0f,
+                boneIndex3 = a.Length > 3 ? a[3].boneIndex : 0, weight3 = a.Length > 3 ? a[3].weight : 0f
+            }).ToArray();
+        }
         public Matrix4x4[] bindposes { get { return (Matrix4x4[])poses.Clone(); } set { poses = (Matrix4x4[])value.Clone(); } }
         public int bindposeCount { get { return poses.Length; } }
 
@@ -239,15 +269,15 @@ namespace UnityEngine
             return d;
         }
 
-        // Each vertex's non-zero weights, in slot order.
+        // Each vertex's weights as set; boneWeights sets the non-zero slots.
         public NativeArray<byte> GetBonesPerVertex()
         {
-            return new NativeArray<byte>(weights.Select(w => (byte)Slots(w).Count()).ToArray());
+            return new NativeArray<byte>(influences.Select(a => (byte)a.Length).ToArray());
         }
 
         public NativeArray<BoneWeight1> GetAllBoneWeights()
         {
-            return new NativeArray<BoneWeight1>(weights.SelectMany(Slots).ToArray());
+            return new NativeArray<BoneWeight1>(influences.SelectMany(a => a).ToArray());
         }
 
         private static IEnumerable<BoneWeight1> Slots(BoneWeight w)

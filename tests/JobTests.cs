@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UKMindflayerJiggle;
+using Unity.Collections;
 using UnityEngine;
 using Xunit;
 
@@ -65,6 +66,14 @@ namespace UKMindflayerJiggle.Tests
             {
                 Mindflayer mf = h.Spawn();
                 Mesh source = mf.smr.sharedMesh;
+                // Vertex 0, on the bottom ring with 1..15, gets five influences; the vertices after
+                // it must keep their own, all on spine.
+                NativeArray<byte> counts = source.GetBonesPerVertex();
+                NativeArray<BoneWeight1> flat = source.GetAllBoneWeights();
+                byte[] newCounts = Enumerable.Range(0, counts.Length).Select(v => v == 0 ? (byte)5 : counts[v]).ToArray();
+                BoneWeight1[] newFlat = Enumerable.Range(0, 5).Select(b => new BoneWeight1 { boneIndex = b, weight = 0.2f })
+                    .Concat(Enumerable.Range(counts[0], flat.Length - counts[0]).Select(i => flat[i])).ToArray();
+                source.SetBoneWeights(new NativeArray<byte>(newCounts, Allocator.Temp), new NativeArray<BoneWeight1>(newFlat, Allocator.Temp));
                 BoneWeight[] sourceWeights = source.boneWeights;
                 h.Frames(2);
 
@@ -78,6 +87,7 @@ namespace UKMindflayerJiggle.Tests
                 Assert.True(Jiggle(mf).DebugNewWeightVerts > 0);
                 Assert.Contains("Mindflayer rig built:", h.Log);
                 Assert.Contains("rig verify:", h.Log);
+                Assert.All(built.boneWeights.Skip(1).Take(15), w => Assert.Equal(0, w.boneIndex0));
 
                 Assert.Equal(6, source.bindposeCount);
                 Assert.Equal(sourceWeights, source.boneWeights);
