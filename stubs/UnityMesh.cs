@@ -137,14 +137,14 @@ namespace UnityEngine
             influences = new BoneWeight1[bonesPerVertex.Length][];
             for (int v = 0, at = 0; v < influences.Length; at += bonesPerVertex[v++])
                 influences[v] = Enumerable.Range(at, bonesPerVertex[v]).Select(i => all[i]).ToArray();
-            weights = influences.Select(a => new BoneWeight
+            // Padding with empty weights gives every vertex four slots to copy.
+            weights = influences.Select(a => a.Concat(new BoneWeight1[4]).ToArray()).Select(p => new BoneWeight
             {
-                boneIndex0 = a.Length > 0 ? a[0].boneIndex : 0, weight0 = a.Length > 0 ? a[0].weight : 0f,
-                boneIndex1 = a.Length > 1 ? a[1].boneIndex : 0, weight1 = a.Length > 1 ? a[1].weight : 0f,
-                boneIndex2 = a.Length > 2 ? a[2].boneIndex : 0, weight2 = a.Length > 2 ? a[2].weight : 0f,
-                boneIndex3 = a.Length > 3 ? a[3].boneIndex : 0, weight3 = a.Length > 3 ? a[3].weight : 0f
+                boneIndex0 = p[0].boneIndex, weight0 = p[0].weight, boneIndex1 = p[1].boneIndex, weight1 = p[1].weight,
+                boneIndex2 = p[2].boneIndex, weight2 = p[2].weight, boneIndex3 = p[3].boneIndex, weight3 = p[3].weight
             }).ToArray();
         }
+
         public Matrix4x4[] bindposes { get { return (Matrix4x4[])poses.Clone(); } set { poses = (Matrix4x4[])value.Clone(); } }
         public int bindposeCount { get { return poses.Length; } }
 
