@@ -88,10 +88,10 @@ namespace UKMindflayerJiggle
                 Vector3 v = geo.vertices[i];
                 float mL = Falloff(v, posL, radii);
                 float mR = Falloff(v, posR, radii);
-                // boneCount equals idxL. L takes its share first, and R then takes from what is
-                // left. For a vertex weighted only to spine.002 with mL = mR = 0.5, the result is
-                // L 0.5, R 0.25 and spine.002 0.25.
-                if (mL > 0.0001f && MoveWeight(ref weights[i], spine2Index, boneCount, mL)) affectedL++;
+                // L takes its share first, and R then takes from what is left. For a vertex
+                // weighted only to spine.002 with mL = mR = 0.5, the result is L 0.5, R 0.25 and
+                // spine.002 0.25.
+                if (mL > 0.0001f && MoveWeight(ref weights[i], spine2Index, idxL, mL)) affectedL++;
                 if (mR > 0.0001f && MoveWeight(ref weights[i], spine2Index, idxR, mR)) affectedR++;
             }
             // Nothing matched, so the call fails before any object or mesh is created.
