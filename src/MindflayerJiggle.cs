@@ -117,11 +117,11 @@ namespace UKMindflayerJiggle
                     // Counts vertices weighted to the last two entries of the bone array, which
                     // this check treats as the added bones. Zero means those bones move no
                     // geometry.
-                    int ci = smr.bones.Length - 2, ri = smr.bones.Length - 1;
+                    int li = smr.bones.Length - 2, ri = smr.bones.Length - 1;
                     BoneWeight[] w = m.boneWeights;
                     for (int i = 0; i < w.Length; i++)
-                        if (w[i].boneIndex0 == ci || w[i].boneIndex0 == ri || w[i].boneIndex1 == ci || w[i].boneIndex1 == ri
-                         || w[i].boneIndex2 == ci || w[i].boneIndex2 == ri || w[i].boneIndex3 == ci || w[i].boneIndex3 == ri) n++;
+                        if (w[i].boneIndex0 == li || w[i].boneIndex0 == ri || w[i].boneIndex1 == li || w[i].boneIndex1 == ri
+                         || w[i].boneIndex2 == li || w[i].boneIndex2 == ri || w[i].boneIndex3 == li || w[i].boneIndex3 == ri) n++;
                 }
                 newBoneWeightVerts = n;
                 JigglePlugin.Log(string.Format("rig verify: shared={0} bind={1} bones={2} newWeightVerts={3} actualL={4:F1} actualR={5:F1}",
