@@ -226,7 +226,7 @@ namespace UKMindflayerJiggle
 
                 for (int i = 0; i < 8; i++)
                 {
-                    VertexAttribute a = (VertexAttribute)((int)VertexAttribute.TexCoord0 + i);
+                    VertexAttribute a = VertexAttribute.TexCoord0 + i;
                     if (!src.HasVertexAttribute(a)) continue;
                     UVChannel ch = new UVChannel();
                     ch.channel = i;
