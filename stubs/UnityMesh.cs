@@ -98,7 +98,6 @@ namespace UnityEngine
         private Color32[] colors;
         private readonly Vector4[][] uvs = new Vector4[8][];
         private readonly int[] uvDimensions = new int[8];
-        private BoneWeight[] weights = new BoneWeight[0];
         private BoneWeight1[][] influences = new BoneWeight1[0][];
         private Matrix4x4[] poses = new Matrix4x4[0];
         private readonly List<int[]> subIndices = new List<int[]>();
@@ -124,25 +123,27 @@ namespace UnityEngine
             uvDimensions[channel] = dimension;
         }
 
+        // Each vertex's first four weights; padding with empty weights gives every vertex four
+        // slots to copy.
         public BoneWeight[] boneWeights
         {
-            get { return (BoneWeight[])weights.Clone(); }
-            set { weights = (BoneWeight[])value.Clone(); influences = weights.Select(w => Slots(w).ToArray()).ToArray(); }
+            get
+            {
+                return influences.Select(a => a.Concat(new BoneWeight1[4]).ToArray()).Select(p => new BoneWeight
+                {
+                    boneIndex0 = p[0].boneIndex, weight0 = p[0].weight, boneIndex1 = p[1].boneIndex, weight1 = p[1].weight,
+                    boneIndex2 = p[2].boneIndex, weight2 = p[2].weight, boneIndex3 = p[3].boneIndex, weight3 = p[3].weight
+                }).ToArray();
+            }
+            set { influences = value.Select(w => Slots(w).ToArray()).ToArray(); }
         }
 
-        // Any number of weights a vertex, heaviest first; boneWeights then holds each vertex's
-        // first four.
+        // Any number of weights a vertex, heaviest first.
         public void SetBoneWeights(NativeArray<byte> bonesPerVertex, NativeArray<BoneWeight1> all)
         {
             influences = new BoneWeight1[bonesPerVertex.Length][];
             for (int v = 0, at = 0; v < influences.Length; at += bonesPerVertex[v++])
                 influences[v] = Enumerable.Range(at, bonesPerVertex[v]).Select(i => all[i]).ToArray();
-            // Padding with empty weights gives every vertex four slots to copy.
-            weights = influences.Select(a => a.Concat(new BoneWeight1[4]).ToArray()).Select(p => new BoneWeight
-            {
-                boneIndex0 = p[0].boneIndex, weight0 = p[0].weight, boneIndex1 = p[1].boneIndex, weight1 = p[1].weight,
-                boneIndex2 = p[2].boneIndex, weight2 = p[2].weight, boneIndex3 = p[3].boneIndex, weight3 = p[3].weight
-            }).ToArray();
         }
 
         public Matrix4x4[] bindposes { get { return (Matrix4x4[])poses.Clone(); } set { poses = (Matrix4x4[])value.Clone(); } }
